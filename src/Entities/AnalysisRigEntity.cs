@@ -124,7 +124,7 @@ namespace FenraTix.Simulation.Entities
                 return MachineStatus.Error;
             }
 
-            reason = Buffered > 0 ? StatusReason.None : StatusReason.InputEmpty;
+            reason = Buffered > 0 ? StatusReason.None : StatusReason.WaitingForInput;
             return Buffered > 0 ? MachineStatus.Working : MachineStatus.Idle;
         }
 

@@ -108,7 +108,7 @@ namespace FenraTix.Simulation.Entities
             {
                 // A satisfaction of 1000 is full power; anything below it while working shows as
                 // power limited.
-                reason = powered && PowerSatisfaction < 1000 ? StatusReason.PowerLimited : StatusReason.None;
+                reason = powered && PowerSatisfaction < 1000 ? StatusReason.LowPower : StatusReason.None;
                 return MachineStatus.Working;
             }
 
@@ -128,7 +128,7 @@ namespace FenraTix.Simulation.Entities
             // Reports blocked output only when one more finished run would not fit.
             reason = Recipe != null && _output[(int)Recipe.Output.Type] + Recipe.Output.Count > OutputCapacity
                 ? StatusReason.OutputBlocked
-                : StatusReason.InputEmpty;
+                : StatusReason.WaitingForInput;
             return MachineStatus.Idle;
         }
 

@@ -68,7 +68,7 @@ namespace FenraTix.Simulation.Entities
                 }
             }
 
-            reason = powered && PowerSatisfaction < 1000 ? StatusReason.PowerLimited : StatusReason.None;
+            reason = powered && PowerSatisfaction < 1000 ? StatusReason.LowPower : StatusReason.None;
             return MachineStatus.Working;
         }
 

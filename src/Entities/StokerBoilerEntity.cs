@@ -67,7 +67,7 @@ namespace FenraTix.Simulation.Entities
             if (!HasWater) { reason = StatusReason.NoWater; return MachineStatus.Error; }
             if (_fuel == 0 && _energy == 0) { reason = StatusReason.NoFuel; return MachineStatus.Error; }
             if (!IsOnPowerGrid) { reason = StatusReason.NotConnected; return MachineStatus.Error; }
-            reason = OutputKw > 0 ? StatusReason.None : StatusReason.Idle;
+            reason = OutputKw > 0 ? StatusReason.None : StatusReason.Standby;
             return OutputKw > 0 ? MachineStatus.Working : MachineStatus.Idle;
         }
 

@@ -17,7 +17,7 @@ namespace FenraTix.Simulation.Entities
         public MachineStatus GetStatus(out StatusReason reason)
         {
             // Its status depends only on whether it has a boiler; it never reports a power error.
-            reason = Boiler != null ? StatusReason.None : StatusReason.NoTarget;
+            reason = Boiler != null ? StatusReason.None : StatusReason.NotConnected;
             return Boiler != null ? MachineStatus.Working : MachineStatus.Idle;
         }
 

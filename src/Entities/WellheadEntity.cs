@@ -39,7 +39,7 @@ namespace FenraTix.Simulation.Entities
                 reason = StatusReason.NoPower;
                 return MachineStatus.Error;
             }
-            reason = Feeding > 0 ? StatusReason.None : StatusReason.NoTarget;
+            reason = Feeding > 0 ? StatusReason.None : StatusReason.NotConnected;
             return Feeding > 0 ? MachineStatus.Working : MachineStatus.Idle;
         }
 

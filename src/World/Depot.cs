@@ -36,7 +36,7 @@ public sealed class Depot
     public int ItemsPerMinute =>
         Richness switch
         {
-            DepotRichness.Poor => 30,
+            DepotRichness.Thin => 30,
             DepotRichness.Rich => 60,
             _ => 120
         };
