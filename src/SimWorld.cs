@@ -722,7 +722,7 @@ private const int OldestReadableSaveVersion = 1;
     {
         // The recipe must exist, be learned and belong to this crafter's own list; the check
         // compares references.
-        if (EntityAt(cell) is not CrafterEntity crafter || !_recipes.TryGetValue(recipeId, out var recipe) || !_learnedRecipes.Contains(recipeId)) return false;
+        if (EntityAt(cell) is not CrafterEntity crafter || !_recipes.TryGetValue(recipeId, out var recipe) || !_learnedRecipes.Contains(recipeId) || !IsLearned(recipe)) return false;
         foreach (var allowed in crafter.Definition.Recipes)
         {
             if (ReferenceEquals(allowed, recipe))
@@ -954,6 +954,8 @@ private const int OldestReadableSaveVersion = 1;
                     if (FindEntity(id) is CrateEntity crate)
                     {
                         _spillCrateId = crate.Id;
+                        _spillPlayer = playerId;
+                        _spillTick = Tick;
                         return crate;
                     }
                 }
@@ -1134,7 +1136,7 @@ private const int OldestReadableSaveVersion = 1;
             if (sensor.Definition.Kind == BuildingKind.BeltSensor)
                 sensor.Value = EntityAt(sensor.Watched) is ConveyorEntity conveyor ? conveyor.Items.Count : 0;
             else if (sensor.Definition.Kind == BuildingKind.StorageSensor)
-                sensor.Value = HeldBy(EntityAt(sensor.Watched));
+                sensor.Value = HeldBy(TrainAt(sensor.Watched) ?? EntityAt(sensor.Watched));
             else
             {
                 var inputs = 0; var asserted = 0; var any = 0; var onlyValue = 0;
