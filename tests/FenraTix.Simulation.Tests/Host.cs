@@ -10,10 +10,10 @@ namespace FenraTix.Simulation.Tests;
 /// through Schedule and Step.</summary>
 internal static class Host
 {
-    public const int Belt = 0, Crate = 1, Drill = 2, Kiln = 3, Shaper = 4, Splitter = 6, Merger = 7, Pylon = 8,
+    public const int Belt = 0, Crate = 1, Drill = 2, Kiln = 3, Shaper = 4, Splitter = 6, Merger = 7, Pylon = 8, RelayTower = 9,
         Boiler = 10, Pump = 11, RampUp = 12, RampDown = 13, Container = 14, Pipe = 15, Foundation = 17, Rig = 18,
         Wellhead = 19, Cracker = 20, Rail = 21, RailSignal = 22, Loading = 23, Unloading = 24, Locomotive = 25,
-        Turbine = 26, Pad = 27, FreightArray = 28, SteamPlant = 29, Solar = 30, Battery = 31, Geothermal = 32,
+        Turbine = 26, Pad = 27, FreightArray = 28, SteamPlant = 29, Solar = 30, Battery = 31, Geothermal = 32, FusionCore = 33,
         BeltSensor = 34, StorageSensor = 35, Gate = 36, Sorter = 37, Recycler = 38;
 
     public static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
@@ -53,6 +53,15 @@ internal static class Host
 
     public static MoveItemsCommand Put(int x, int z, ItemType type, int count, ContainerSection section = ContainerSection.Main, int player = 1) =>
         new(player, new GridPos(x, z), false, type, count, section);
+
+    /// <summary>The first origin, row by row in a square around a cell, where a building may go.</summary>
+    public static GridPos FirstFree(this SimWorld world, int definition, GridPos near, int radius)
+    {
+        for (var z = near.Z - radius; z <= near.Z + radius; z++)
+        for (var x = near.X - radius; x <= near.X + radius; x++)
+            if (world.CanPlace(Def(definition), new GridPos(x, z))) return new GridPos(x, z);
+        throw new InvalidOperationException("No room near " + near);
+    }
 
     public static T At<T>(this SimWorld world, int x, int z, int level = 0) where T : class =>
         world.EntityAt(new GridPos(x, z), level) as T;
