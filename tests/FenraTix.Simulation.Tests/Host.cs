@@ -63,6 +63,10 @@ internal static class Host
         throw new InvalidOperationException("No room near " + near);
     }
 
+    public static ToggleCableCommand Cable(int ax, int az, int bx, int bz) => new(1, new GridPos(ax, az), new GridPos(bx, bz));
+
+    public static ToggleSignalCableCommand Signal(int ax, int az, int bx, int bz) => new(1, new GridPos(ax, az), new GridPos(bx, bz));
+
     public static T At<T>(this SimWorld world, int x, int z, int level = 0) where T : class =>
         world.EntityAt(new GridPos(x, z), level) as T;
 }

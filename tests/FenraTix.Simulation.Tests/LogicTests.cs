@@ -25,7 +25,6 @@ public class LogicTests
         Assert.Equal(100, world.At<LogicEntity>(0, -1).Value);
     }
 
-    private static ToggleSignalCableCommand Signal(int ax, int az, int bx, int bz) => new(1, new GridPos(ax, az), new GridPos(bx, bz));
 
     [Fact]
     public void ASensorSwitchesADrillThroughAGate()

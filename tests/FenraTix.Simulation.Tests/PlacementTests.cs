@@ -1,4 +1,3 @@
-using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;

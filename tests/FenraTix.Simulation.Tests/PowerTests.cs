@@ -11,8 +11,6 @@ namespace FenraTix.Simulation.Tests;
 
 public class PowerTests
 {
-    private static ToggleCableCommand Cable(int ax, int az, int bx, int bz) => new(1, new GridPos(ax, az), new GridPos(bx, bz));
-
     [Fact]
     public void BoilerWithAWellPumpPowersTheMachinesCabledToIt()
     {

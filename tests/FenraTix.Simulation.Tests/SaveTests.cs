@@ -11,9 +11,6 @@ namespace FenraTix.Simulation.Tests;
 
 public class SaveTests
 {
-    private static ToggleCableCommand Cable(int ax, int az, int bx, int bz) => new(1, new GridPos(ax, az), new GridPos(bx, bz));
-    private static ToggleSignalCableCommand Signal(int ax, int az, int bx, int bz) => new(1, new GridPos(ax, az), new GridPos(bx, bz));
-
     /// <summary>A running world with the Matrix on and every kind of building at work.</summary>
     private static SimWorld Factory()
     {
