@@ -86,6 +86,7 @@ public class RemoveMoveTests
         Assert.Null(world.EntityAt(new GridPos(5, 0)));
         Assert.Equal(new Entity[] { kiln }, removed);
         Assert.Equal(Direction.East, moved.Facing);
+        Assert.Equal(1, moved.OwnerId);
         Assert.True(moved.IsWorking);
         Assert.Equal(kiln.TicksRemaining, moved.TicksRemaining);
         Assert.Equal(9, moved.InputCount(ItemType.Ferrite));
