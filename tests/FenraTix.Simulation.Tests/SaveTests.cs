@@ -46,7 +46,7 @@ public class SaveTests
         for (var x = 0; x <= 10; x++) world.Run(Place(x == 5 ? RailSignal : Rail, x, 20));
         world.Run(Place(Crate, 20, 0, level: 1), Place(Locomotive, 0, 20), Place(Locomotive, 8, 20));
 
-        var train = world.At<CrateEntity>(0, 21);
+        var loading = world.At<CrateEntity>(0, 21);
         world.Run(Cable(0, 0, 6, -8), Cable(0, 0, 7, -3), Cable(0, 5, 3, 5), Cable(25, -5, 28, -5), Cable(25, -5, 15, 0), Cable(-5, -20, -15, -22),
             Put(0, 0, ItemType.AnthraciteCoal, 10), Put(-5, -20, ItemType.PressurizedFuel, 5), Put(-15, -22, ItemType.IridiumBillet, 2),
             Put(-10, 0, ItemType.Ferrite, 50), Put(-20, 0, ItemType.Ferrite, 20), Put(-20, 0, ItemType.Cuprite, 20),
@@ -58,7 +58,7 @@ public class SaveTests
             new SetLogicGateCommand(1, new GridPos(27, 7), LogicMode.Greater, 10),
             Signal(26, 9, 27, 7), Signal(27, 7, 18, 5), Signal(6, -4, 7, -3), new ChooseContractCommand(1, 0));
         var loco = world.Entities.OfType<TrainEntity>().First(t => t.Origin == new GridPos(0, 20));
-        world.Run(new SetTrainScheduleCommand(1, loco.Id, new[] { train.Id, world.At<CrateEntity>(9, 21).Id }));
+        world.Run(new SetTrainScheduleCommand(1, loco.Id, new[] { loading.Id, world.At<CrateEntity>(9, 21).Id }));
         return world;
     }
 
