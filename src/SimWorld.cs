@@ -54,7 +54,7 @@ public sealed class SimWorld
     private readonly SortedDictionary<int, int> _droneColors = new(); // playerId → colour
     private readonly SortedSet<int> _unlimitedPlayers = new();
     private readonly SortedDictionary<int, Inventory> _playerInventories = new();
-private const int SaveFormatVersion = 14;
+private const int SaveFormatVersion = 15;
 private const int OldestReadableSaveVersion = 1;
     public ProductionStats Stats { get; } = new();
     private long _spillCrateId;
@@ -545,7 +545,7 @@ private const int OldestReadableSaveVersion = 1;
         if (version >= 13) world.Stats.Load(r);
         // Versions 1 through 13 leave the spill crate state at its defaults, so the first
         // demolition after loading starts a new crate.
-        if (version >= SaveFormatVersion)
+        if (version >= 14)
         {
             world._spillCrateId = r.ReadInt64();
             world._spillPlayer = r.ReadInt32();
@@ -840,7 +840,8 @@ private const int OldestReadableSaveVersion = 1;
         // spills around its corner.
         SpillIntoCrate(playerId, victim.Origin, held);
 
-        if (Pays(playerId) && playerId > 0)
+        // A spill crate was placed for free, so it refunds nothing.
+        if (Pays(playerId) && playerId > 0 && victim is not CrateEntity { PlacedFree: true })
         {
             var inventory = GetOrCreatePlayerInventory(playerId);
             foreach (var cost in BuildCosts.Of(victim.Definition.Id)) inventory.Add(cost.Type, cost.Count);
@@ -953,6 +954,7 @@ private const int OldestReadableSaveVersion = 1;
                     if (!TryPlace(crateWanted.Id, cell, Direction.North, playerId, 0, free: true)) continue;
                     if (FindEntity(id) is CrateEntity crate)
                     {
+                        crate.PlacedFree = true;
                         _spillCrateId = crate.Id;
                         _spillPlayer = playerId;
                         _spillTick = Tick;
@@ -974,7 +976,7 @@ private const int OldestReadableSaveVersion = 1;
     internal void HandMine(int playerId, GridPos cell)
     {
         var depot = Map.DepotAt(cell);
-        if (playerId <= 0 || depot == null || depot.Resource == ItemType.CrudeHydrocarbons) return;
+        if (playerId <= 0 || depot == null || depot.Resource is ItemType.CrudeHydrocarbons or ItemType.GeothermalVent) return;
         GetOrCreatePlayerInventory(playerId).Add(depot.Resource, 1);
     }
 

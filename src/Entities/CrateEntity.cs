@@ -34,6 +34,9 @@ namespace FenraTix.Simulation.Entities
 
         public int Capacity => Contents.Capacity;
 
+        /// <summary>True for a spill crate, which cost its player nothing.</summary>
+        internal bool PlacedFree { get; set; }
+
         public Inventory Contents { get; }
 
         public int TotalCount => Contents.Total;
@@ -85,12 +88,14 @@ namespace FenraTix.Simulation.Entities
         internal override void Save(BinaryWriter writer)
         {
             writer.Write(_nextSide);
+            writer.Write(PlacedFree);
             Contents.Save(writer);
         }
 
         internal override void Load(BinaryReader reader, SimWorld world)
         {
             _nextSide = reader.ReadInt32();
+            PlacedFree = world.LoadingSaveVersion >= 15 && reader.ReadBoolean();
             // Versions below 5 stored one count per item type rather than slot stacks; those
             // counts are added as stacks.
             if (world.LoadingSaveVersion >= 5)

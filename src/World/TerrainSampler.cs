@@ -18,12 +18,12 @@ public sealed class TerrainSampler
 
     public long Height(int x, int z)
     {
+        if (_terrain != null) return _terrain.SampleHeight(x, z, _fields);
         // Clamping keeps corner lookups such as x + 1 at the edge on the stored grid, whose
         // vertices run from -HalfSize to +HalfSize inclusive.
         x = Math.Max(-_map.HalfSize, Math.Min(_map.HalfSize, x));
         z = Math.Max(-_map.HalfSize, Math.Min(_map.HalfSize, z));
-        if (_terrain == null) return _map.VertexHeight(x, z);
-        return _terrain.SampleHeight(x, z, _fields);
+        return _map.VertexHeight(x, z);
     }
 
     public Biome BiomeAt(int x, int z)

@@ -45,6 +45,18 @@ public class RemoveMoveTests
         Assert.Equal(5, world.PlayerInventory(2).CountOf(ItemType.CastIron));
         Assert.Null(world.PlayerInventory(0));
 
+        // A spill crate cost nothing, so taking it down refunds nothing, after a save and load too.
+        world.Run(Place(Crate, 0, 0), Give(ItemType.Ferrite, 5));
+        world.Run(Put(0, 0, ItemType.Ferrite, 5));
+        world.Run(new RemoveBuildingCommand(1, new GridPos(0, 0)));
+        var saved = new MemoryStream();
+        world.Save(saved);
+        saved.Position = 0;
+        var loaded = SimWorld.Load(Definitions, saved);
+        loaded.Run(new RemoveBuildingCommand(1, new GridPos(0, 0)));
+        Assert.Equal(5, loaded.PlayerInventory(1).CountOf(ItemType.CastIron));
+        Assert.Equal(5, loaded.At<CrateEntity>(0, 0).CountOf(ItemType.Ferrite));
+
         var free = NewWorld();
         free.Run(Place(Crate, 0, 0));
         free.Run(new RemoveBuildingCommand(1, new GridPos(0, 0)));

@@ -114,7 +114,7 @@ public class SaveTests
             return SimWorld.Load(Definitions, new MemoryStream(copy));
         }
         Assert.Contains("Not a", Assert.Throws<InvalidDataException>(() => LoadPatched(0, 0)).Message);
-        Assert.Contains("newer", Assert.Throws<InvalidDataException>(() => LoadPatched(4, 15)).Message);
+        Assert.Contains("newer", Assert.Throws<InvalidDataException>(() => LoadPatched(4, 16)).Message);
         Assert.Contains("too old", Assert.Throws<InvalidDataException>(() => LoadPatched(4, 0)).Message);
         // The generator version follows the magic, format, half size, seed and tick.
         Assert.Throws<InvalidDataException>(() => LoadPatched(4 + 4 + 4 + 8 + 8, 99));

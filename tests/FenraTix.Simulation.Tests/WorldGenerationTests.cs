@@ -37,6 +37,11 @@ public class WorldGenerationTests
         }
         Assert.True(differs);
         Assert.True(water > 0);
+        // Past its half size a procedural sampler goes on with the ground a larger map of the seed has.
+        var beyond = WorldGenerator.Generate(128, 42, 5).CreateSampler();
+        var larger = WorldGenerator.Generate(512, 42, 5);
+        for (var x = 130; x < 400; x += 7)
+            Assert.Equal(larger.VertexHeight(x, 50), beyond.Height(x, 50));
         // The start area is flat and dry.
         Assert.True(map.IsFlat(new GridPos(0, 0)));
         Assert.False(map.IsWater(new GridPos(0, 0)));
