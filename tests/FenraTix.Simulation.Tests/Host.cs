@@ -40,6 +40,15 @@ internal static class Host
         world.Step();
     }
 
+    /// <summary>Saves the world and loads it again, as a host restoring a save does.</summary>
+    public static SimWorld RoundTrip(this SimWorld world)
+    {
+        using var stream = new MemoryStream();
+        world.Save(stream);
+        stream.Position = 0;
+        return SimWorld.Load(BuildingDefinitions.CreatePrototypeSet(), stream);
+    }
+
     public static void Steps(this SimWorld world, int count)
     {
         for (var i = 0; i < count; i++) world.Step();

@@ -49,10 +49,7 @@ public class RemoveMoveTests
         world.Run(Place(Crate, 0, 0), Give(ItemType.Ferrite, 5));
         world.Run(Put(0, 0, ItemType.Ferrite, 5));
         world.Run(new RemoveBuildingCommand(1, new GridPos(0, 0)));
-        var saved = new MemoryStream();
-        world.Save(saved);
-        saved.Position = 0;
-        var loaded = SimWorld.Load(Definitions, saved);
+        var loaded = world.RoundTrip();
         loaded.Run(new RemoveBuildingCommand(1, new GridPos(0, 0)));
         Assert.Equal(5, loaded.PlayerInventory(1).CountOf(ItemType.CastIron));
         Assert.Equal(5, loaded.At<CrateEntity>(0, 0).CountOf(ItemType.Ferrite));

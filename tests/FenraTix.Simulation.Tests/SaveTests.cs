@@ -62,14 +62,6 @@ public class SaveTests
         return world;
     }
 
-    private static SimWorld RoundTrip(SimWorld world)
-    {
-        using var stream = new MemoryStream();
-        world.Save(stream);
-        stream.Position = 0;
-        return SimWorld.Load(BuildingDefinitions.CreatePrototypeSet(), stream);
-    }
-
     [Fact]
     public void ALoadedWorldStepsOnExactlyLikeTheOriginal()
     {
@@ -78,7 +70,7 @@ public class SaveTests
         world.Steps(300);
         world.Schedule(world.Tick + 5, Place(Crate, 30, 30));
 
-        var loaded = RoundTrip(world);
+        var loaded = world.RoundTrip();
         Assert.Equal(world.ComputeChecksum(), loaded.ComputeChecksum());
         Assert.Equal(world.Tick, loaded.Tick);
         Assert.True(loaded.MatrixEnabled);
