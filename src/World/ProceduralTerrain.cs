@@ -107,12 +107,11 @@ internal sealed class ProceduralTerrain
     }
 
     /// <summary>
-    /// Packs the chunk X into the high 32 bits and the chunk Z into the low 32 (StartAreaRadius is
-    /// 32 here). It must match the keys built in Chunk and AddSegment, or river lookups miss their
-    /// chunk.
+    /// Packs the chunk X into the high 32 bits and the chunk Z into the low 32. It must match the
+    /// keys built in Chunk and AddSegment, or river lookups miss their chunk.
     /// </summary>
     private static long ChunkKey(long x, long z) =>
-        ((long)IntNoise.FloorDiv((int)x, MapChunk.Size) << StartAreaRadius)
+        ((long)IntNoise.FloorDiv((int)x, MapChunk.Size) << 32)
         ^ unchecked((uint)IntNoise.FloorDiv((int)z, MapChunk.Size));
 
     private static long ISqrt(long n)
@@ -242,7 +241,7 @@ internal sealed class ProceduralTerrain
         {
             for (var chunkX = IntNoise.FloorDiv((int)minX, MapChunk.Size); chunkX <= IntNoise.FloorDiv((int)maxX, MapChunk.Size); chunkX += 1)
             {
-                var key = ((long)chunkX << StartAreaRadius) ^ unchecked((uint)chunkZ);
+                var key = ((long)chunkX << 32) ^ unchecked((uint)chunkZ);
                 if (!_segmentsByChunk.TryGetValue(key, out var list))
                 {
                     list = new List<RiverSegment>();
@@ -379,7 +378,7 @@ internal sealed class ProceduralTerrain
 
     public MapChunk Chunk(int chunkX, int chunkZ)
     {
-        var key = ((long)chunkX << StartAreaRadius) ^ unchecked((uint)chunkZ);
+        var key = ((long)chunkX << 32) ^ unchecked((uint)chunkZ);
         if (_chunks.TryGetValue(key, out var existing)) return existing;
         // No per-chunk eviction: once the cache is full it is cleared as a whole.
         if (_chunks.Count >= MaxCachedChunks) _chunks.Clear();
@@ -428,7 +427,7 @@ internal sealed class ProceduralTerrain
                                + (rivers[(cellZ + 1) * (MapChunk.Size + 1) + cellX + 1] ? 1 : 0);
                 // Water where the average corner height lies more than 1,500 below the water rise;
                 // comparing with the four-corner sum avoids a division.
-                chunk.Water[index] = sum < (-1_500 + rise) * 4;
+                chunk.Water[index] = sum < (WorldMap.WaterLevel + rise) * 4;
                 chunk.WaterRise[index] = rise;
                 // A water cell counts as river only when at least two of its corners lie in a
                 // river rather than a lake.
@@ -608,8 +607,8 @@ internal sealed class ProceduralTerrain
 
     private void GenerateRegionDepots(MapChunk chunk, int regionX, int regionZ)
     {
-        var originX = regionX * StartAreaRadius;
-        var originZ = regionZ * StartAreaRadius;
+        var originX = regionX * MapChunk.RegionSize;
+        var originZ = regionZ * MapChunk.RegionSize;
         // Regions touching the area within 44 cells of the centre get no depots, leaving that area
         // to the start depots.
         if (NearStart(originX, originZ)) return;
@@ -617,7 +616,7 @@ internal sealed class ProceduralTerrain
         // Two hashes with the coordinates swapped fill the high and low halves of the seed, so
         // each region's draws depend only on its own position and not on which chunk is generated
         // first.
-        var random = new Pcg32(unchecked((ulong)IntNoise.Hash(regionX, regionZ, _depotSeed) << StartAreaRadius)
+        var random = new Pcg32(unchecked((ulong)IntNoise.Hash(regionX, regionZ, _depotSeed) << 32)
                                | IntNoise.Hash(regionZ, regionX, _depotSeed), 54);
         var roll = random.Range(0, 100);
         var count = GeneratorVersion >= 3
@@ -692,15 +691,15 @@ internal sealed class ProceduralTerrain
     {
         // Clamps the origin into the region's square to get the region point closest to the
         // centre.
-        var nx = Math.Max(rx0, Math.Min(0, rx0 + StartAreaRadius - 1));
-        var nz = Math.Max(rz0, Math.Min(0, rz0 + StartAreaRadius - 1));
+        var nx = Math.Max(rx0, Math.Min(0, rx0 + MapChunk.RegionSize - 1));
+        var nz = Math.Max(rz0, Math.Min(0, rz0 + MapChunk.RegionSize - 1));
         return (long)nx * nx + (long)nz * nz < 44 * 44;
     }
 
     private int RegionDepotId(int regionX, int regionZ, int index)
     {
-        var perRow = HalfSize * 2 / StartAreaRadius;
-        var halfRegions = HalfSize / StartAreaRadius;
+        var perRow = HalfSize * 2 / MapChunk.RegionSize;
+        var halfRegions = HalfSize / MapChunk.RegionSize;
         // Ids start at 16, above the start depots' ids 1 to 6, and leave four slots per region,
         // more than count ever reaches.
         return 16 + (((regionZ + halfRegions) * perRow + (regionX + halfRegions)) * 4) + index;

@@ -5,7 +5,7 @@ using FenraTix.Simulation.Random;
 
 namespace FenraTix.Simulation.World;
 
-/// <summary>Creates the game's one shared, lazily sampled renewable terrain.</summary>
+/// <summary>Creates the game's one shared, lazily sampled unbounded terrain.</summary>
 public static class WorldGenerator
 {
     public const int LatestVersion = 7;
@@ -32,7 +32,7 @@ public static class WorldGenerator
     public static WorldMap Generate(int halfSize, ulong seed, int version) => version switch
     {
         1 => Generate(halfSize, seed),
-        >= 2 and <= 7 => new WorldMap(new ProceduralTerrain(Math.Max(64, (halfSize + 63) / 64 * 64), seed, version)),
+        >= 2 and <= LatestVersion => new WorldMap(new ProceduralTerrain(Math.Max(MapChunk.Size, (halfSize + MapChunk.Size - 1) / MapChunk.Size * MapChunk.Size), seed, version)),
         _ => throw new System.IO.InvalidDataException($"World generator {version} is not known to this version of the game.")
     };
 
