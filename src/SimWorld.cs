@@ -967,7 +967,7 @@ private const int OldestReadableSaveVersion = 1;
     private static bool HasRoom(Inventory inventory, ItemType type)
     {
         for (var slot = 0; slot < inventory.SlotCount; slot++)
-            if (inventory.CountAt(slot) == 0 || (inventory.TypeAt(slot) == type && inventory.CountAt(slot) < 100))
+            if (inventory.CountAt(slot) == 0 || (inventory.TypeAt(slot) == type && inventory.CountAt(slot) < Inventory.StackSize))
                 return true;
         return false;
     }
@@ -987,8 +987,8 @@ private const int OldestReadableSaveVersion = 1;
         if (Pays(playerId))
         {
             var inventory = PlayerInventory(playerId);
-            if (inventory == null || inventory.CountOf(ItemType.CopperWire) < 2) return;
-            inventory.Remove(ItemType.CopperWire, 2);
+            if (inventory == null || inventory.CountOf(ItemType.CopperWire) < BuildCosts.CableCopperWire) return;
+            inventory.Remove(ItemType.CopperWire, BuildCosts.CableCopperWire);
         }
         Power.Connect(a, pointA, b, pointB);
     }
@@ -998,7 +998,7 @@ private const int OldestReadableSaveVersion = 1;
         if (entity == null || !Power.IsPointUsed(entity, point)) return;
         Power.Disconnect(entity, point);
         if (Pays(playerId) && playerId > 0)
-            GetOrCreatePlayerInventory(playerId).Add(ItemType.CopperWire, 2);
+            GetOrCreatePlayerInventory(playerId).Add(ItemType.CopperWire, BuildCosts.CableCopperWire);
     }
 
     internal void ChooseContract(int offer) => Contracts.Choose(offer);
@@ -1104,7 +1104,7 @@ private const int OldestReadableSaveVersion = 1;
     {
         // Three outputs, and filters from -2 up to the last item type.
         if (EntityAt(cell) is SplitterEntity { IsSorter: true } sorter && output >= 0 && output < 3 &&
-            filter >= -2 && filter < ItemTypes.Count)
+            filter >= SplitterEntity.Overflow && filter < ItemTypes.Count)
             sorter.SetFilter(output, filter);
     }
 
@@ -1286,7 +1286,7 @@ private const int OldestReadableSaveVersion = 1;
         if (EntityAt(cell, level) is not ConveyorEntity conveyor ||
             conveyor.EntryProgressFrom(moveDirection, level) is not 0 || conveyor.Items.Count == 0) return null;
         // The free place behind the last item on the next belt, 2500 short of its progress.
-        return conveyor.Items[conveyor.Items.Count - 1].Progress - 2500;
+        return conveyor.Items[conveyor.Items.Count - 1].Progress - ConveyorEntity.ItemSpacing;
     }
 
     private Entity Create(long id, BuildingDefinition definition, GridPos origin, Direction facing) =>

@@ -24,7 +24,7 @@ namespace FenraTix.Simulation.Commands
         {
             // Ignored unless sent by player 0 to a player above 0, with a positive count and a
             // real item type within the known range.
-            if (PlayerId == 0 && TargetPlayerId > 0 && Count > 0 && Type != ItemType.None && (int)Type < ItemTypes.Count)
+            if (PlayerId == SystemPlayerId && TargetPlayerId > 0 && Count > 0 && Type != ItemType.None && (int)Type < ItemTypes.Count)
                 simulation.GiveItems(TargetPlayerId, Type, Count);
         }
     }

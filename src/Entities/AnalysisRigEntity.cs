@@ -41,7 +41,7 @@ namespace FenraTix.Simulation.Entities
             // Heavily processed parts keep far more value than their raw inputs.
             ItemType.StructuralGirder or ItemType.MicroLogicBoard or ItemType.IridiumBillet
                 or ItemType.BatteryCell or ItemType.SuperconductingCore => 8,
-            _ when (int)type <= 5
+            _ when type <= ItemType.SilicaSand
                    || type == ItemType.CrudeHydrocarbons || type == ItemType.Bauxite
                    || type == ItemType.LithiaBrine || type == ItemType.Iridium => 1,
             _ => 3,

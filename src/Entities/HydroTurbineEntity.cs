@@ -26,7 +26,8 @@ namespace FenraTix.Simulation.Entities
             // The first 16 water cells add nothing and the gain stops at 64 more. Sixteen or fewer
             // gives 45000 kW, 48 gives 62500 kW, and 80 or more gives 80000 kW.
             int weak = Math.Max(0, wet - 16);
-            OutputKw = 45000 + 35000 * Math.Min(64, weak) / 64;
+            OutputKw = BuildingDefinitions.HydroTurbineMinKw +
+                (BuildingDefinitions.HydroTurbineMaxKw - BuildingDefinitions.HydroTurbineMinKw) * Math.Min(64, weak) / 64;
         }
 
         public int OutputKw { get; }

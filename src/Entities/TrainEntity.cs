@@ -58,7 +58,7 @@ namespace FenraTix.Simulation.Entities
         private int _idleTicks;
 
         /// <summary>What the carriages carry.</summary>
-        public Inventory Cargo { get; } = new Inventory(40);
+        public Inventory Cargo { get; } = new Inventory(Cars * StacksPerCar);
 
         internal TrainEntity(long id, BuildingDefinition definition, GridPos origin, Direction facing)
             : base(id, definition, origin, facing)
@@ -128,7 +128,7 @@ namespace FenraTix.Simulation.Entities
             _progress += Speed;
             // One cell is 10000 ten-thousandths, so at a Speed of 833 it takes about 12 ticks to
             // cross a cell.
-            const long cell = 10000;
+            const long cell = SimConstants.SubunitsPerTile;
             while (_progress >= cell)
             {
                 GridPos? step = NextStep(world, station);
