@@ -560,9 +560,9 @@ private const int OldestReadableSaveVersion = 1;
             var owner = version >= 2 ? r.ReadInt32() : 0;
             // v3 and earlier were always placed at ground level.
             var level = version >= 4 ? r.ReadByte() : 0;
-            if (!world._definitions.TryGetValue(definitionId, out var retired))
+            if (!world._definitions.TryGetValue(definitionId, out var definition))
                 throw new InvalidDataException($"The save uses an unknown building type {definitionId}.");
-            var entity = world.Create(id, retired, origin, facing);
+            var entity = world.Create(id, definition, origin, facing);
             entity.OwnerId = owner;
             entity.Level = level;
             entity.Load(r, world);
@@ -583,11 +583,11 @@ private const int OldestReadableSaveVersion = 1;
         if (version >= 4) world.Power.LoadCables(r, version);
         for (var n = r.ReadInt32(); n-- > 0;)
         {
-            var tick2 = r.ReadInt64();
+            var commandTick = r.ReadInt64();
             // Counts down but schedules in stream order, so each tick's commands keep the order
             // they were saved in.
             for (var c = r.ReadInt32() - 1; c >= 0; c--)
-                world.Schedule(tick2, CommandCodec.Read(r));
+                world.Schedule(commandTick, CommandCodec.Read(r));
         }
         // Reset after the whole stream is read; until then entity Load calls may branch on the
         // older format version, and afterwards anything that checks the version sees the current
@@ -763,7 +763,7 @@ private const int OldestReadableSaveVersion = 1;
         if (old is DrillEntity drill) _drillByDepot.Remove(drill.Depot.Id);
         var fits = CanPlace(old.Definition, newOrigin, old.Level);
         ForEachCell(old, (c, l) => TableOf(old).Add((c, l), old));
-        if (old is DrillEntity origin) _drillByDepot.Add(origin.Depot.Id, origin);
+        if (old is DrillEntity restoredDrill) _drillByDepot.Add(restoredDrill.Depot.Id, restoredDrill);
         // The building is put back into its own tables before it leaves, because TryRemoveAt below
         // looks it up there; without this the old copy would never be removed.
         if (!fits) return false;
@@ -793,7 +793,7 @@ private const int OldestReadableSaveVersion = 1;
         }
         _entities.Add(moved);
         ForEachCell(moved, (c, l) => TableOf(moved).Add((c, l), moved));
-        if (moved is DrillEntity motionary) _drillByDepot.Add(motionary.Depot.Id, motionary);
+        if (moved is DrillEntity movedDrill) _drillByDepot.Add(movedDrill.Depot.Id, movedDrill);
         if (moved is not ConveyorEntity)
         {
             Power.MarkDirty();
@@ -1019,8 +1019,8 @@ private const int OldestReadableSaveVersion = 1;
         {
             // 0 at noon and 1000 at midnight. At 0 the result caps at 1000; at 350 and beyond it
             // is 0.
-            var from_noon = Math.Abs(TimeOfDayPermille - 500) * 2;
-            return Math.Max(0, Math.Min(1000, (700 - from_noon) * 2));
+            var fromNoon = Math.Abs(TimeOfDayPermille - 500) * 2;
+            return Math.Max(0, Math.Min(1000, (700 - fromNoon) * 2));
         }
     }
 
@@ -1058,7 +1058,7 @@ private const int OldestReadableSaveVersion = 1;
 
     // ----- Buildings that act on a signal ----------------------------------------------
 
-    private readonly List<(long, long)> _signalCables = new();
+    private readonly List<(long From, long To)> _signalCables = new();
 
     public const int SignalReach = 20;
 
@@ -1119,7 +1119,7 @@ private const int OldestReadableSaveVersion = 1;
 
     private void RemoveSignalCablesOf(Entity entity)
     {
-        if (_signalCables.RemoveAll(c => c.Item1 == entity.Id || c.Item2 == entity.Id) > 0) SignalVersion++;
+        if (_signalCables.RemoveAll(c => c.From == entity.Id || c.To == entity.Id) > 0) SignalVersion++;
     }
 
     /// <summary>Reads every sensor and gate, then decides which switchable machines run this tick.

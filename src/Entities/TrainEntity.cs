@@ -277,7 +277,7 @@ namespace FenraTix.Simulation.Entities
                 if (world.TrainAt(ahead, this) != null) return false;
                 // A further signal closes off this block; it is still checked for trains, but the
                 // search does not go beyond it.
-                if (world.EntityAt(ahead) is RailEntity already && already.IsSignal) continue;
+                if (world.EntityAt(ahead) is RailEntity furtherRail && furtherRail.IsSignal) continue;
                 foreach (Direction direction in Sides)
                 {
                     GridPos next = ahead.Step(direction);

@@ -568,12 +568,12 @@ namespace FenraTix.Simulation.Power
                     nodes.Add(entity);
                 }
 
-                if (entity is WellheadEntity whead)
+                if (entity is WellheadEntity wellhead)
                 {
                     // Feeding counts Crafters claiming this well head and is recounted from zero
                     // each rebuild.
-                    whead.Feeding = 0;
-                    wellheads.Add(whead);
+                    wellhead.Feeding = 0;
+                    wellheads.Add(wellhead);
                 }
                 else if (needsCrude && entity is CrafterEntity crafter)
                 {
@@ -629,19 +629,19 @@ namespace FenraTix.Simulation.Power
 
             // A line that reaches a well head carries Crude, so its boilers get no water; a
             // line that reaches a pump carries water, so its Crafters get no Crude.
-            var isWell = new bool[nodes.Count];
+            var carriesWater = new bool[nodes.Count];
             // Marks lines reaching a well head, whose boilers then get no water.
-            var usedByMachine = new bool[nodes.Count];
+            var carriesCrude = new bool[nodes.Count];
             foreach (var pump in pumps)
-                isWell[Find(parent, indexOf[pump.Id])] = true;
+                carriesWater[Find(parent, indexOf[pump.Id])] = true;
 
-            foreach (var whead in wellheads)
-                usedByMachine[Find(parent, indexOf[whead.Id])] = true;
+            foreach (var wellhead in wellheads)
+                carriesCrude[Find(parent, indexOf[wellhead.Id])] = true;
 
             foreach (var boiler in boilers)
             {
                 var root = Find(parent, indexOf[boiler.Id]);
-                if (usedByMachine[root])
+                if (carriesCrude[root])
                     continue;
 
                 foreach (var pump in pumps)
@@ -662,17 +662,17 @@ namespace FenraTix.Simulation.Power
             foreach (var crafter in crafters)
             {
                 var root = Find(parent, indexOf[crafter.Id]);
-                if (isWell[root])
+                if (carriesWater[root])
                     continue;
 
-                foreach (var whead in wellheads)
+                foreach (var wellhead in wellheads)
                 {
                     // First come, first served: earlier Crafters fill a well head up to its
                     // Capacity before later ones get any.
-                    if (whead.Feeding < whead.Capacity && Find(parent, indexOf[whead.Id]) == root)
+                    if (wellhead.Feeding < wellhead.Capacity && Find(parent, indexOf[wellhead.Id]) == root)
                     {
-                        whead.Feeding++;
-                        crafter.CrudeSource = whead;
+                        wellhead.Feeding++;
+                        crafter.CrudeSource = wellhead;
                         break;
                     }
                 }
