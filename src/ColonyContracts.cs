@@ -73,7 +73,7 @@ public sealed class ColonyContracts
             return false;
         var contract = ActiveContract;
         int index = IndexOf(contract, type);
-        contract.Delivered[index] = contract.Delivered[index] + 1;
+        contract.Delivered[index]++;
         Delivered?.Invoke(type);
 
         if (contract.IsDone)

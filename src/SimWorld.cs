@@ -54,8 +54,8 @@ public sealed class SimWorld
     private readonly SortedDictionary<int, int> _droneColors = new(); // playerId → colour
     private readonly SortedSet<int> _unlimitedPlayers = new();
     private readonly SortedDictionary<int, Inventory> _playerInventories = new();
-private const int SaveFormatVersion = 15;
-private const int OldestReadableSaveVersion = 1;
+    private const int SaveFormatVersion = 15;
+    private const int OldestReadableSaveVersion = 1;
     public ProductionStats Stats { get; } = new();
     private long _spillCrateId;
     private int _spillPlayer;

@@ -4,7 +4,7 @@ using FenraTix.Simulation.Items;
 namespace FenraTix.Simulation.Buildings
 {
     /// <summary>
-    /// The tech-slice building set from Prototype spec section 3.1. This is authored data for
+    /// The prototype building set from spec section 3.1. This is authored data for
     /// the game rather than a test fixture, so it lives under Simulation instead of Tests.
     /// </summary>
     public static class BuildingDefinitions
@@ -259,7 +259,7 @@ namespace FenraTix.Simulation.Buildings
                     size: 5,
                     ports: BackInputs(5)),
                 // The central power path for an outpost with no helium well and
-                // no river, burning the coal chain built in Slice 1 (10.7).
+                // no river, burning the coal chain (10.7).
                 new BuildingDefinition(
                     id: 29,
                     name: "High-Pressure Steam Plant",

@@ -52,7 +52,7 @@ namespace FenraTix.Simulation.Entities
 
         public GridPos InputCell => Footprint.LocalToWorld(Origin, Size, Facing, InputPort.Column, 0);
 
-        /// <summary>Swapping recipes returns the ingredients of the unfinished run to the input buffer (v1 simplification).</summary>
+        /// <summary>Swapping recipes returns the ingredients of the unfinished run to the input buffer.</summary>
         internal void SetRecipe(Recipe recipe)
         {
             if (recipe == Recipe)

@@ -147,7 +147,7 @@ namespace FenraTix.Simulation.Power
             var gap = Gap(a.Origin.X, a.Size, b.Origin.X, b.Size);
             var across = Gap(a.Origin.Z, a.Size, b.Origin.Z, b.Size);
             // Squared in long so large coordinates cannot overflow int.
-            var distanceSquared = (long)gap * gap + (long)across * across;
+            var distanceSquared = gap * gap + across * across;
             return distanceSquared <= (long)reach * reach
                 ? null
                 : $"Too far: this cable can be at most {reach} cells long.";
